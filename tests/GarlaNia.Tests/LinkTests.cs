@@ -63,7 +63,7 @@ public sealed class LinkTests : IDisposable
     [Fact]
     public async Task Pair_WithServerDown_ReportsIt()
     {
-        DataFolder.WriteConfig(new { apiBaseUrl = $"http://127.0.0.1:{Started.FreePort()}" });
+        DataFolder.WriteConfig(new { apiBaseUrl = Started.FreeLoopbackUrl() });
         using var factory = new WebApplicationFactory<Program>();
         var pair = await PostAsync(factory.CreateClient(), "/api/pair");
 
@@ -104,7 +104,7 @@ public sealed class LinkTests : IDisposable
     [Fact]
     public async Task Refresh_WithServerDown_KeepsLink()
     {
-        DataFolder.WriteConfig(new { apiBaseUrl = $"http://127.0.0.1:{Started.FreePort()}" });
+        DataFolder.WriteConfig(new { apiBaseUrl = Started.FreeLoopbackUrl() });
         NodeStateStore.SaveState("node-1", "secret");
         using var factory = new WebApplicationFactory<Program>();
 

@@ -11,8 +11,8 @@ public sealed class ServiceTests : IDisposable
 {
     readonly DataFolder _folder = new();
 
-    /// <summary>A loopback URL that nothing listens on, so no test reaches the production URL.</summary>
-    readonly string _closedUrl = $"http://127.0.0.1:{Started.FreePort()}";
+    /// <summary>Nothing listens here, so no test reaches the production URL.</summary>
+    readonly string _closedUrl = Started.FreeLoopbackUrl();
 
     public void Dispose() => _folder.Dispose();
 

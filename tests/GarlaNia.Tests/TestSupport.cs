@@ -81,10 +81,13 @@ public sealed class Started : IDisposable
         return port;
     }
 
+    /// <summary>A URL on a loopback port that nothing listens on when this returns.</summary>
+    public static string FreeLoopbackUrl() => $"http://127.0.0.1:{FreePort()}";
+
     /// <summary>Starts the GarlaNia server stand-in from stubs/.</summary>
     public static Task<Started> StubAsync(params string[] args)
     {
-        var url = $"http://127.0.0.1:{FreePort()}";
+        var url = FreeLoopbackUrl();
         return StartAsync("GarlaNiaServer.dll", url, ["--urls", url, .. args]);
     }
 
