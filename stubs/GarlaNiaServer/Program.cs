@@ -133,7 +133,7 @@ app.MapPost("/home/nodes/{nodeId}/remove", (string nodeId) =>
 
 app.Run();
 
-sealed record PairRequest(string DeviceName, string DeviceOs, string AppVersion, string? NodeId, string? NodeToken);
+sealed record PairRequest(string DeviceName, string? NodeId, string? NodeToken);
 
 sealed record ClaimRequest(string PairingId, string DeviceCode);
 
