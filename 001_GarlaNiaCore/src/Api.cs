@@ -158,9 +158,10 @@ public sealed class TalroroApi
             var model = await response.Content.ReadFromJsonAsync<HeartbeatResponse>(cancellationToken: ct);
             return (HeartbeatResult.Ok, model);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            // Cancellation is not a network failure — let the caller exit promptly.
+            // The caller's cancellation is not a network failure — let the caller exit promptly.
+            // The client's own timeout falls through to Unreachable below.
             throw;
         }
         catch

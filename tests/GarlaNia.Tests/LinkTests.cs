@@ -1,4 +1,6 @@
+using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Text.Json;
 using GarlaNia.Core;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -102,14 +104,21 @@ public sealed class LinkTests : IDisposable
     }
 
     [Fact]
-    public async Task Refresh_WithServerDown_KeepsLink()
+    public async Task Refresh_WithServerDownOrSilent_KeepsLink()
     {
-        DataFolder.WriteConfig(new { apiBaseUrl = Started.FreeLoopbackUrl() });
-        NodeStateStore.SaveState("node-1", "secret");
-        using var factory = new WebApplicationFactory<Program>();
+        // The silent server takes the connection and never answers, so the client's 30-second
+        // timeout ends the beat.
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        foreach (var url in new[] { Started.FreeLoopbackUrl(), $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}" })
+        {
+            DataFolder.WriteConfig(new { apiBaseUrl = url });
+            NodeStateStore.SaveState("node-1", "secret");
+            using var factory = new WebApplicationFactory<Program>();
 
-        Assert.Equal("Unreachable", (await PostAsync(factory.CreateClient(), "/api/refresh")).GetProperty("outcome").GetString());
-        Assert.True(File.Exists(NodePaths.StateFile));
+            Assert.Equal("Unreachable", (await PostAsync(factory.CreateClient(), "/api/refresh")).GetProperty("outcome").GetString());
+            Assert.True(File.Exists(NodePaths.StateFile));
+        }
     }
 
     [Fact]
