@@ -80,7 +80,7 @@ public sealed class TalroroApi
                     if (!string.IsNullOrEmpty(v) && Uri.TryCreate(v, UriKind.Absolute, out var uri)
                         && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback))
                     {
-                        return v!;
+                        return v;
                     }
                 }
             }
