@@ -6,7 +6,7 @@ using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace GarlaNia.Tests;
 
-/// <summary>The service's jobs that need no GarlaNia server, and the node's on-disk rules.</summary>
+/// <summary>What the service does without a GarlaNia server, and the node's on-disk rules.</summary>
 public sealed class ServiceTests : IDisposable
 {
     readonly DataFolder _folder = new();
